@@ -1,0 +1,13 @@
+namespace VelbeTec.Sdk.Matchmaking;
+
+/// <summary>
+/// Thrown when a room join completes with a typed <c>room_entry_refused</c>
+/// failure.
+/// </summary>
+public sealed class RoomEntryRefusedException : Exception
+{
+    /// <summary>
+    /// Machine identifier from the server.
+    /// </summary>
+    public string ErrorCode { get; }
+}
