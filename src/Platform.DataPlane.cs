@@ -243,21 +243,21 @@ public static partial class Platform
     }
 
     /// <summary>Send one nested-record request with the ACL pre-check; null when the response has no body.</summary>
-    internal static async Task<JsonElement?> NestedSendAsync(PlatformRoute route, HttpContent? content,
+    internal static async Task<JsonElement?> NestedSendAsync(PlatformRoute route, HttpContent? body,
         string entitySlug, AclOp op, CancellationToken ct)
     {
         EnsureDataInitialized();
         // The pre-check runs before the request is built. A local denial costs no round trip to
         // the record route.
         await EnsureAclPrecheckAsync(entitySlug, op, route.Path, ct);
-        using var req = BuildRequest(route, content);
+        using var req = BuildRequest(route, body);
         using var resp = await _dataHttp!.SendAsync(req, ct);
         if (!resp.IsSuccessStatusCode)
         {
-            var body = resp.Content is null ? string.Empty : await resp.Content.ReadAsStringAsync(ct);
-            if (resp.StatusCode == HttpStatusCode.Forbidden && CarriesAnAclCode(body))
+            var problem = resp.Content is null ? string.Empty : await resp.Content.ReadAsStringAsync(ct);
+            if (resp.StatusCode == HttpStatusCode.Forbidden && CarriesAnAclCode(problem))
                 _aclCatalog.Invalidate();
-            throw ApiErrors.FromNestedResponse(resp.StatusCode, req.RequestUri!.ToString(), body);
+            throw ApiErrors.FromNestedResponse(resp.StatusCode, req.RequestUri!.ToString(), problem);
         }
 
         if (resp.Content is null || resp.Content.Headers.ContentLength == 0)

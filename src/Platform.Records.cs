@@ -1167,7 +1167,7 @@ public static partial class Platform
                 stamp.Epoch, admitted, out atEpochEntry, through);
             if (admission == RevisionAdmission.Stale)
                 return;
-            newEpoch = admission == RevisionAdmission.NewEpoch;
+            newEpoch = admission == RevisionAdmission.OverflowGap;
         }
 
         // The reset is delivered before the change that started the new epoch, so handlers clear
@@ -1295,7 +1295,7 @@ public static partial class Platform
                         out var atEpochEntry, null);
                     if (admission == RevisionAdmission.Stale)
                         continue;
-                    if (admission == RevisionAdmission.NewEpoch)
+                    if (admission == RevisionAdmission.OverflowGap)
                     {
                         DeliverRuntimeDataUpdate(handlers,
                             new RuntimeDataUpdate("", clientKey, entity, "", EmptyRuntimeDataRow, "reset",

@@ -243,6 +243,8 @@ internal sealed partial class TableSet<T> : ITable<T> where T : class
 
     private sealed partial class TrackedEntry
     {
+        public TrackedEntry(Record<T> record, JsonElement snapshot) => (Record, Snapshot) = (record, snapshot);
+
         public Record<T> Record { get; set; }
         public JsonElement Snapshot { get; set; }
     }

@@ -1,7 +1,6 @@
 using System;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using VelbeTec.Sdk.Core;
 
 namespace VelbeTec.Sdk.Matchmaking;
 
@@ -60,3 +59,32 @@ internal sealed record FindMatchRequestWire(
     [property: JsonPropertyName("wait_ms")]    int     WaitMs     = 0,
     [property: JsonPropertyName("search_age_ms")] int  SearchAgeMs = 0,
     [property: JsonPropertyName("room_name")]  string? RoomName   = null);
+
+internal sealed record FindMatchResponseWire(
+    [property: JsonPropertyName("status")]            string?          Status,
+    [property: JsonPropertyName("room_name")]         string?          RoomName,
+    [property: JsonPropertyName("reservation_token")] string?          ReservationToken,
+    [property: JsonPropertyName("expires_at")]        DateTimeOffset?  ExpiresAt,
+    [property: JsonPropertyName("connect")]           RoomConnect?     Connect,
+    [property: JsonPropertyName("region")]            string?          Region,
+    [property: JsonPropertyName("attributes")]        object?          Attributes,
+    [property: JsonPropertyName("expires_in")]        int?             ExpiresIn,
+    [property: JsonPropertyName("retry_after_ms")]    int?             RetryAfterMs);
+
+internal sealed record JoinRoomRequestWire(
+    [property: JsonPropertyName("player_id")] string? PlayerId);
+
+internal sealed record UpsertRoomRequestWire(
+    [property: JsonPropertyName("room_name")]    string          RoomName,
+    [property: JsonPropertyName("players")]      int             Players,
+    [property: JsonPropertyName("capacity")]     int             Capacity,
+    [property: JsonPropertyName("open")]         bool            Open,
+    [property: JsonPropertyName("created_at")]   DateTimeOffset? CreatedAt,
+    [property: JsonPropertyName("state")]        string?         State,
+    [property: JsonPropertyName("attributes")]   object?         Attributes,
+    [property: JsonPropertyName("connect")]      RoomConnect?    Connect,
+    [property: JsonPropertyName("region")]       string?         Region,
+    [property: JsonPropertyName("instance_id")]  string?         InstanceId,
+    [property: JsonPropertyName("roster_hash")]  string?         RosterHash,
+    [property: JsonPropertyName("roster_count")] long?           RosterCount,
+    [property: JsonPropertyName("peer")]         RoomPeer?       Peer);

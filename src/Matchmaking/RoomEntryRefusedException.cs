@@ -6,6 +6,10 @@ namespace VelbeTec.Sdk.Matchmaking;
 /// </summary>
 public sealed class RoomEntryRefusedException : Exception
 {
+    /// <summary>A refusal carrying the server's machine code.</summary>
+    public RoomEntryRefusedException(string errorCode, string? message = null)
+        : base(message ?? $"Room entry refused: {errorCode}") => ErrorCode = errorCode;
+
     /// <summary>
     /// Machine identifier from the server.
     /// </summary>
