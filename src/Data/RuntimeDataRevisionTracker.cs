@@ -12,9 +12,9 @@ namespace VelbeTec.Sdk.Data;
 /// </summary>
 internal enum RevisionAdmission
 {
-	/// <summary>Not older than the known revision under the active epoch -- deliver.</summary>
+	/// <summary>Newer than the known revision under the active epoch -- deliver.</summary>
 	Deliver,
-	/// <summary>Older under the same run epoch -- drop.</summary>
+	/// <summary>Not newer under the same run epoch -- drop.</summary>
 	Stale,
 	/// <summary>Accepted on an epoch switch; the previous epoch's knowledge was retired.</summary>
 	OverflowGap,
@@ -33,7 +33,7 @@ internal readonly record struct RuntimeDataCursor(string Epoch, long Through)
 /// Per (namespace, collection) revision tracker for namespaced managed data,
 /// the revisioned-payload counterpart of <see cref="RuntimeDataVersionLedger"/>.
 /// It remembers the accepted revision per id under the active run epoch: an
-/// older revision under the same epoch is stale, and a different epoch retires
+/// older or repeated revision under the same epoch is stale, and a different epoch retires
 /// the old epoch's knowledge and yields <c>OverflowGap</c>.
 /// </summary>
 internal sealed class RuntimeDataRevisionTracker
@@ -70,8 +70,8 @@ internal sealed class RuntimeDataRevisionTracker
 	/// Offers one item's epoch+revision+id triple and advances the tracker.
 	/// A different epoch on a route that already had one retires the old
 	/// epoch's knowledge, reports its ids in <paramref name="idsBeforeReset"/>
-	/// and yields <c>OverflowGap</c>; otherwise a revision older than the known
-	/// one is <c>Stale</c> and anything else is delivered.
+	/// and yields <c>OverflowGap</c>; otherwise a revision not newer than the
+	/// known one is <c>Stale</c> and anything else is delivered.
 	/// </summary>
 	public RevisionAdmission Admit(
 		string clientKey,
@@ -92,12 +92,11 @@ internal sealed class RuntimeDataRevisionTracker
 			Advance(route, through);
 			// After a switch the map is empty, so the item is accepted regardless of revision.
 			if (!switched && route.Revisions.TryGetValue(id, out var known)
-				&& revision < known)
+				&& revision <= known)
 			{
 				return RevisionAdmission.Stale;
 			}
-			// An equal revision is delivered again, and within one epoch the stored revision never
-			// decreases.
+			// A duplicate is stale too, so within one epoch the stored revision only increases.
 			route.Revisions[id] = revision;
 			return switched ? RevisionAdmission.OverflowGap : RevisionAdmission.Deliver;
 		}
