@@ -30,13 +30,13 @@ app.Use(async (ctx, next) =>
 // ---------------------------------------------------------- records
 const string R = "v1/data/records/{e}";
 app.MapPost(R, (string e, HttpRequest r, JsonObject body) => p.Acl(e, true) ?? Results.Json(p.Create(e, body, StandIn.Acting(r))));
-app.MapGet(R + "/{id}", (string e, string id) => p.Acl(e, false) ?? p.Found(p.Table(e).GetValueOrDefault(id), e, id));
+app.MapGet(R + "/{id}", (string e, string id) => p.Acl(e, false) ?? p.Found(p.Table(e).GetValueOrDefault(id)));
 app.MapPatch(R + "/{id}", (string e, string id, JsonObject body) => p.Acl(e, true) ?? p.Patch(e, id, body, id == "singleton"));
 app.MapDelete(R + "/{id}", (string e, string id) => p.Acl(e, true) ?? (p.Table(e).TryRemove(id, out _) ? Results.NoContent() : StandIn.Problem(404, "not_found")));
 app.MapPost(R + "/records:query", (string e, HttpRequest r, JsonObject body) => p.Acl(e, false) ?? Results.Json(p.Query(e, body, r.Query["owner"])));
 app.MapPost(R + "/records:upsert", (string e, HttpRequest r, JsonObject body) => p.Acl(e, true) ?? Results.Json(p.Upsert(e, body, StandIn.Acting(r))));
 app.MapPost(R + "/records:delete", (string e, JsonObject body) => p.Acl(e, true) ?? Results.Json(new { deleted = p.DeleteWhere(e, body) }));
-app.MapGet(R + "/by/{field}/{value}", (string e, string field, string value) => p.Acl(e, false) ?? p.Found(p.ByKey(e, field, value), e, value));
+app.MapGet(R + "/by/{field}/{value}", (string e, string field, string value) => p.Acl(e, false) ?? p.Found(p.ByKey(e, field, value)));
 app.MapPatch(R + "/by/{field}/{value}", (string e, string field, string value, JsonObject body) =>
     p.Acl(e, true) ?? (p.ByKey(e, field, value) is { } row ? p.Patch(e, (string)row["id"]!, body, false) : StandIn.Problem(404, "not_found")));
 app.MapDelete(R + "/by/{field}/{value}", (string e, string field, string value) =>

@@ -81,7 +81,7 @@ sealed class StandIn(JsonObject settings)
         }
     }
 
-    public IResult Found(JsonObject? row, string entity, string id)
+    public IResult Found(JsonObject? row)
     {
         lock (Gate)
             return row is null
@@ -157,7 +157,7 @@ sealed class StandIn(JsonObject settings)
                 (q is null || r.Any(kv => kv.Value is JsonValue v && v.TryGetValue<string>(out var s) &&
                                           s.Contains(q, StringComparison.OrdinalIgnoreCase))));
             var sort = spec["sort"]?.AsArray() ?? [];
-            var ordered = rows.OrderBy(r => (string)r["created_at"]!.ToString(), StringComparer.Ordinal).ToList();
+            var ordered = rows.OrderBy(r => r["created_at"]!.ToString(), StringComparer.Ordinal).ToList();
             ordered.Sort((a, b) =>
             {
                 foreach (var term in sort)
