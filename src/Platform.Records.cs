@@ -506,14 +506,12 @@ public static partial class Platform
         ///     List the open matchable rooms a game function keeps (ADR-178 phase 6). Not phased — returns
         ///     the body directly; an empty list when the body is empty.
         /// </summary>
-        public static Task<IReadOnlyList<RoomListItem>> ListRooms(string functionSlug,
+        public static async Task<IReadOnlyList<RoomListItem>> ListRooms(string functionSlug,
             CancellationToken ct = default)
         {
             EnsureDataInitialized();
             // A null body, from a 404 or an empty response, becomes an empty list.
-            return DataInvokeAsync<RoomListItem[]>(WirePlatformRoutes.RoomsList(functionSlug), null, ct)
-                .ContinueWith<IReadOnlyList<RoomListItem>>(
-                    t => t.Result ?? [], TaskContinuationOptions.OnlyOnRanToCompletion);
+            return await DataInvokeAsync<RoomListItem[]>(WirePlatformRoutes.RoomsList(functionSlug), null, ct) ?? [];
         }
 
         /// <summary>

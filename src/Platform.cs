@@ -85,7 +85,7 @@ public static partial class Platform
     /// </summary>
     private static string CallbackBearer => _uplinkSessionToken ?? InvocationCallbackToken.Current ?? _fallbackBearer!;
 
-    internal static void SetUplinkSessionToken(string token) => _uplinkSessionToken = token;
+    internal static void SetUplinkSessionToken(string? token) => _uplinkSessionToken = token;
 
 
     /// <summary>
@@ -729,21 +729,20 @@ public static partial class Platform
         {
             try
             {
-                // The result of TryPublish is ignored. With an uplink set there is never an HTTP
-                // fallback, even when the frame was not taken.
-                uplink.TryPublish(
+                // A frame the uplink did not take goes on to the HTTP fallback below.
+                if (uplink.TryPublish(
                     group,
                     type,
                     JsonSerializer.SerializeToElement(payload),
-                    reliable);
+                    reliable))
+                    return Task.CompletedTask;
             }
             // Intentional swallow, given that group publish is best-effort - same contract as the HTTP path below.
             catch
             {
                 // Publishes stay best-effort regardless.
+                return Task.CompletedTask;
             }
-
-            return Task.CompletedTask;
         }
 
         // With no publish client or no bearer at all, the publish is dropped without a request.

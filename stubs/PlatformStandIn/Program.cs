@@ -36,11 +36,13 @@ app.MapDelete(R + "/{id}", (string e, string id) => p.Acl(e, true) ?? (p.Table(e
 app.MapPost(R + "/records:query", (string e, HttpRequest r, JsonObject body) => p.Acl(e, false) ?? Results.Json(p.Query(e, body, r.Query["owner"])));
 app.MapPost(R + "/records:upsert", (string e, HttpRequest r, JsonObject body) => p.Acl(e, true) ?? Results.Json(p.Upsert(e, body, StandIn.Acting(r))));
 app.MapPost(R + "/records:delete", (string e, JsonObject body) => p.Acl(e, true) ?? Results.Json(new { deleted = p.DeleteWhere(e, body) }));
-app.MapGet(R + "/by/{field}/{value}", (string e, string field, string value) => p.Acl(e, false) ?? p.Found(p.ByKey(e, field, value)));
+// Route values keep an escaped "/" as %2F, so the key is unescaped before the lookup.
+JsonObject? ByRouteKey(string e, string field, string value) => p.ByKey(e, Uri.UnescapeDataString(field), Uri.UnescapeDataString(value));
+app.MapGet(R + "/by/{field}/{value}", (string e, string field, string value) => p.Acl(e, false) ?? p.Found(ByRouteKey(e, field, value)));
 app.MapPatch(R + "/by/{field}/{value}", (string e, string field, string value, JsonObject body) =>
-    p.Acl(e, true) ?? (p.ByKey(e, field, value) is { } row ? p.Patch(e, (string)row["id"]!, body, false) : StandIn.Problem(404, "not_found")));
+    p.Acl(e, true) ?? (ByRouteKey(e, field, value) is { } row ? p.Patch(e, (string)row["id"]!, body, false) : StandIn.Problem(404, "not_found")));
 app.MapDelete(R + "/by/{field}/{value}", (string e, string field, string value) =>
-    p.Acl(e, true) ?? (p.ByKey(e, field, value) is { } row && p.Table(e).TryRemove((string)row["id"]!, out _) ? Results.NoContent() : StandIn.Problem(404, "not_found")));
+    p.Acl(e, true) ?? (ByRouteKey(e, field, value) is { } row && p.Table(e).TryRemove((string)row["id"]!, out _) ? Results.NoContent() : StandIn.Problem(404, "not_found")));
 
 // ---------------------------------------------------------- links, inclusions, part links ({parent} is an id or "singleton")
 const string P = R + "/{parent}";

@@ -128,6 +128,7 @@ public sealed class PlatformCallsTests : IDisposable
         {
             "POST v1/matchmaking/rooms?function=lobby" => (HttpStatusCode.OK, """{"created":true,"placement":{"state":"open","open":true}}"""),
             "GET v1/matchmaking/rooms?function=lobby" => (HttpStatusCode.OK, """[{"room_name":"A","players":1,"capacity":2,"age_sec":3}]"""),
+            "GET v1/matchmaking/rooms?function=shut" => (HttpStatusCode.Unauthorized, """{"code":"unauthorized"}"""),
             "GET v1/matchmaking/rooms/browse?function=lobby&limit=50&region=eu&attributes.mode=ranked" =>
                 (HttpStatusCode.OK, """{"data":[],"page":{"cursor_next":null,"has_more":false}}"""),
             "POST v1/matchmaking/rooms/A/join?function=lobby" =>
@@ -138,6 +139,7 @@ public sealed class PlatformCallsTests : IDisposable
 
         Assert.True((await Platform.Matchmaking.UpsertRoom("lobby", "A", 1, 2)).Created);
         Assert.Equal("A", Assert.Single(await Platform.Matchmaking.ListRooms("lobby")).RoomName);
+        var refused = await Assert.ThrowsAsync<ApiException>(() => Platform.Matchmaking.ListRooms("shut"));
         var page = await Platform.Matchmaking.Browse("lobby", new RoomBrowseFilter(Region: "eu",
             Attributes: new Dictionary<string, string?> { ["mode"] = "ranked" }));
         var reservation = await Platform.Matchmaking.JoinRoom("lobby", "A", "p1");
@@ -148,7 +150,7 @@ public sealed class PlatformCallsTests : IDisposable
         Assert.Equal("t1", reservation.ReservationToken);
         Assert.False(reservation.IsExpired());
         Assert.True(reservation.IsExpired(Environment.TickCount64 + 61_000));
-        Assert.Equal("room_full", full.Code);
+        Assert.Equal(("room_full", "unauthorized"), (full.Code, refused.Code));
         Assert.Single(_fake.To("DELETE v1/matchmaking/rooms/A?function=lobby"));
     }
 }

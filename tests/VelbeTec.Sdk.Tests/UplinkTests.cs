@@ -135,21 +135,22 @@ public sealed class UplinkTests : IDisposable
         Platform.StateSampleReceived += s => sample = s;
 
         await _peer.Send(new { type = "welcome", instance_id = "inst-1", session_token = "ses-1" });
+        // With no room operator the close is dropped unanswered, so the first answer is the create's.
+        await _peer.Send(new { type = "close_room", request_id = "p0", room_name = "r1" });
         await _peer.Send(new { type = "create_room", request_id = "p1", room_name = "r1" });
         var created = await _peer.Next("answer");
-        await _peer.Send(new { type = "close_room", request_id = "p2", room_name = "r1" });
-        var closed = await _peer.Next("answer");
         await _peer.Send(new { type = "state_sample", entity = "ship", id = "s1", data = new { x = 3 } });
         await Until(() => sample is not null);
 
         Assert.Equal(("p1", false, "instance_draining"), ((string)created["request_id"]!, (bool)created["ok"]!, (string)created["reason"]!));
-        Assert.True((bool)closed["ok"]!);
         Assert.Equal(("inst-1", "ses-1", true), (_uplink!.InstanceId, Platform.__UplinkSessionTokenForTesting, Platform.IsAdmissionPush));
         Assert.Equal(("ship", "s1", 3), (sample!.Entity, sample.Id, sample.Data.GetProperty("x").GetInt32()));
+        _peer.Drop();
+        await Until(() => Platform.__UplinkSessionTokenForTesting is null);
     }
 
     [Fact]
-    public async Task Log_publish_and_state_samples_ride_the_uplink_instead_of_http()
+    public async Task Log_publish_and_state_samples_ride_the_uplink_and_a_publish_it_cannot_take_goes_over_http()
     {
         await Connect();
 
@@ -163,5 +164,8 @@ public sealed class UplinkTests : IDisposable
         Assert.Equal(("room:A", "snapshot"), ((string)publish["group"]!, (string)publish["event_type"]!));
         Assert.Equal(1, (int)(await _peer.Next("state_sample"))["data"]!["x"]!);
         Assert.Empty(_fake.Requests);
+        _uplink!.Dispose();
+        await Platform.PublishGroupEvent("room:A", new { n = 2 });
+        Assert.Single(_fake.To("POST v1/events/publish"));
     }
 }

@@ -153,6 +153,7 @@ internal sealed class WebSocketUplink : ISdkUplink, IDisposable
     public void Dispose()
     {
         _connected = false;
+        Platform.SetUplinkSessionToken(null);
         _life.Cancel();
         _socket?.Abort();
         _socket?.Dispose();
@@ -215,6 +216,8 @@ internal sealed class WebSocketUplink : ISdkUplink, IDisposable
         {
             await ServeConnectionAsync(_socket!, _outbox);
             _connected = false;
+            // The session token belonged to that connection; calls fall back to the callback token until the next welcome.
+            Platform.SetUplinkSessionToken(null);
             // Requests in flight on the dropped socket are not answered there.
             foreach (var pending in _pending.Values)
                 pending.TrySetResult(null);
@@ -321,10 +324,11 @@ internal sealed class WebSocketUplink : ISdkUplink, IDisposable
             case "launch_and_reserve":
                 _ = CreateRoomAsync(frame, type == "launch_and_reserve");
                 break;
-            case "remove_participant":
+            // Without a room operator these two commands are dropped unanswered.
+            case "remove_participant" when Platform.HasRoomOperator:
                 Answer(frame, Platform.RemoveParticipantFromRoom(Text(frame, "room_name"), Text(frame, "player_id")));
                 break;
-            case "close_room":
+            case "close_room" when Platform.HasRoomOperator:
                 Answer(frame, Platform.CloseRoomByOperator(Text(frame, "room_name")));
                 break;
             case "room_config":
