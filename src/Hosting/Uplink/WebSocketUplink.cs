@@ -153,7 +153,6 @@ internal sealed class WebSocketUplink : ISdkUplink, IDisposable
     public void Dispose()
     {
         _connected = false;
-        Platform.SetUplinkSessionToken(null);
         _life.Cancel();
         _socket?.Abort();
         _socket?.Dispose();
