@@ -220,9 +220,10 @@ public static partial class Platform
             // explicit {}, so an empty filter cannot be sent by accident.
             using var resp = await _dataHttp!.SendAsync(req, ct);
             await ThrowIfNotSuccess(resp, req.RequestUri!.ToString(), ct);
-            // No content means a count of 0.
-            if (resp.Content is null) return 0;
-            using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync(ct));
+            // An empty body means a count of 0.
+            var text = await resp.Content.ReadAsStringAsync(ct);
+            if (text.Length == 0) return 0;
+            using var doc = JsonDocument.Parse(text);
             // A missing "deleted" or one that does not fit an Int32 also reads as 0.
             return doc.RootElement.TryGetProperty("deleted", out var n) && n.TryGetInt32(out var deleted)
                 ? deleted

@@ -130,6 +130,10 @@ internal static class ExpressionQueryTranslator
             // MemberExpression, so this cast cannot fail.
             var field = ResolveMemberPath((MemberExpression)Unwrap(call.Object));
             var value = EvaluateValue(call.Arguments[0]);
+            // The wire matches case-sensitively, so an ignore-case argument is refused, not dropped.
+            if (call.Arguments.Skip(1).Select(EvaluateValue).Any(a => a is true or StringComparison.CurrentCultureIgnoreCase
+                    or StringComparison.InvariantCultureIgnoreCase or StringComparison.OrdinalIgnoreCase))
+                throw new NotSupportedException($"A case-insensitive '{call.Method.Name}' is not supported in filters.");
             return call.Method.Name switch
             {
                 "Contains" => new RecordFilterTerm(field, "contains", value),
@@ -314,11 +318,17 @@ internal static class ExpressionQueryTranslator
         }
 
         // Converting to object boxes value types, so a single Func<object?> shape serves every
-        // value type.
-        return Expression
-            .Lambda<Func<object?>>(Expression.Convert(expression, typeof(object)))
-            .Compile()
-            .Invoke();
+        // value type. A value that reads the entity parameter cannot be compiled alone.
+        Func<object?> evaluate;
+        try
+        {
+            evaluate = Expression.Lambda<Func<object?>>(Expression.Convert(expression, typeof(object))).Compile();
+        }
+        catch (InvalidOperationException)
+        {
+            throw new NotSupportedException($"A filter value must not depend on the entity; got '{expression}'.");
+        }
+        return evaluate();
     }
 
     /// <summary>

@@ -90,7 +90,7 @@ internal sealed partial class TableSet<T> : ITable<T> where T : class
 
     private string SynthesizedNotFoundProblem(string recordId) =>
         "{\"code\":\"not_found\",\"detail\":" +
-        "\"Record '" + recordId + "' does not exist in table '" + EntitySlug +
+        "\"Record '" + JsonEncodedText.Encode(recordId) + "' does not exist in table '" + EntitySlug +
         "', or is not visible to this caller.\"}";
 
     /// <summary>
@@ -171,20 +171,20 @@ internal sealed partial class TableSet<T> : ITable<T> where T : class
     {
         // Diffs are gathered under the lock, then sent without holding it, because awaiting inside
         // a lock is not allowed.
-        List<(string Id, TrackedEntry Entry, Dictionary<string, JsonElement?> Patch)> writes = new();
+        List<(string Id, TrackedEntry Entry, Dictionary<string, JsonElement?> Patch, JsonElement Sent)> writes = new();
         lock (_gate)
         {
             foreach (var (id, entry) in _tracked)
             {
                 var diff = ComputeDiff(entry);
                 if (diff is not null && diff.Count > 0)
-                    writes.Add((id, entry, diff));
+                    writes.Add((id, entry, diff, SerializeFields(entry.Record.Fields)));
             }
         }
 
         // One patch per changed record, in sequence. If one throws, later records are not sent,
         // while earlier ones stay saved.
-        foreach (var (id, entry, patch) in writes)
+        foreach (var (id, entry, patch, sent) in writes)
         {
             Platform.EnsureDataInitialized();
             var route = PlatformRoutes.RecordPatch(EntitySlug, id);
@@ -196,9 +196,10 @@ internal sealed partial class TableSet<T> : ITable<T> where T : class
 
             lock (_gate)
             {
-                // The snapshot moves to the current fields so the same edits are not sent again.
-                // Local Fields are kept while the other returned record values are taken.
-                entry.Snapshot = SerializeFields(entry.Record.Fields);
+                // The snapshot moves to the fields as sent, so the same edits are not sent again and
+                // edits made while the patch was awaited stay pending. Local Fields are kept while
+                // the other returned record values are taken.
+                entry.Snapshot = sent;
                 if (updated is not null)
                     entry.Record = updated with { Fields = entry.Record.Fields };
             }

@@ -32,14 +32,20 @@ public sealed class DataPlaneTests : IDisposable
     [Fact]
     public async Task Typed_table_tracks_a_created_row_and_saves_only_its_changed_field()
     {
-        _fake.Answer = (route, _) => route switch
+        Record<HeroCard>? row = null;
+        _fake.Answer = (route, _) =>
         {
-            "POST v1/data/records/hero_card" => (HttpStatusCode.OK, Ada),
-            "PATCH v1/data/records/hero_card/r1" => (HttpStatusCode.OK, """{"id":"r1","Name":"Ada","Power":7}"""),
-            _ => (HttpStatusCode.NotFound, "")
+            // The caller renames the row while its first patch is awaited.
+            if (route.StartsWith("PATCH") && row!.Fields.Name == "Ada") row.Fields.Name = "Bea";
+            return route switch
+            {
+                "POST v1/data/records/hero_card" => (HttpStatusCode.OK, Ada),
+                "PATCH v1/data/records/hero_card/r1" => (HttpStatusCode.OK, """{"id":"r1","Name":"Ada","Power":7}"""),
+                _ => (HttpStatusCode.NotFound, "")
+            };
         };
         var table = Platform.Table<HeroCard>();
-        var row = await table.CreateAsync(new HeroCard { Name = "Ada", Power = 1 });
+        row = await table.CreateAsync(new HeroCard { Name = "Ada", Power = 1 });
         row.Fields.Power = 7;
 
         Assert.True(table.HasPendingChanges);
@@ -47,6 +53,9 @@ public sealed class DataPlaneTests : IDisposable
 
         Assert.Equal("""{"Power":7}""", Assert.Single(_fake.To("PATCH v1/data/records/hero_card/r1")).Body);
         Assert.Equal("fn-token", _fake.Requests.Last().Bearer);
+        Assert.True(table.HasPendingChanges);
+        await Platform.SaveAllAsync(table);
+        Assert.Equal("""{"Name":"Bea"}""", _fake.Requests.Last().Body);
         Assert.False(table.HasPendingChanges);
         Assert.Equal(new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc), row.CreatedAt);
     }
@@ -92,6 +101,7 @@ public sealed class DataPlaneTests : IDisposable
         Assert.Throws<NotSupportedException>(() => table.Where(h => h.Power > 1 || h.Power < 0));
         Assert.Throws<NotSupportedException>(() => table.Where(h => !h.Name.Contains("x")));
         Assert.Throws<NotSupportedException>(() => table.Where(h => h.Power + 1 > 2));
+        Assert.Throws<NotSupportedException>(() => table.Where(h => h.Name.StartsWith("a", StringComparison.OrdinalIgnoreCase)));
         Assert.Empty(_fake.Requests);
     }
 
