@@ -4,7 +4,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using VelbeTec.Sdk.Client;
 using VelbeTec.Sdk.Data;
-using WirePlatformRoutes = VelbeTec.Sdk.Client.PlatformRoutes;
 
 namespace VelbeTec.Sdk;
 
@@ -47,7 +46,7 @@ public static partial class Platform
 
     /// <summary>Flush the given table sets.</summary>
     public static async Task SaveAllAsync(params ITableSet[] sets) =>
-        await SaveAllAsync((IReadOnlyCollection<ITableSet>)sets, CancellationToken.None);
+        await SaveAllAsync(sets, CancellationToken.None);
 
     /// <summary>Flush the given table sets concurrently.</summary>
     public static async Task SaveAllAsync(IReadOnlyCollection<ITableSet> sets, CancellationToken ct)
@@ -220,7 +219,7 @@ public static partial class Platform
     /// <summary>Fetch the table ACL catalog; null when the platform did not answer with success.</summary>
     private static async Task<IReadOnlyList<AclCatalogEntry>?> FetchAclCatalogAsync(CancellationToken ct)
     {
-        using var req = BuildRequest(WirePlatformRoutes.Tables(), null);
+        using var req = BuildRequest(PlatformRoutes.Tables(), null);
         using var resp = await _dataHttp!.SendAsync(req, ct).ConfigureAwait(false);
         // Any non-success answer returns null, so the catalog decides whether a failed fetch
         // counts as fresh.

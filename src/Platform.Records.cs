@@ -7,7 +7,6 @@ using VelbeTec.Sdk.Client;
 using VelbeTec.Sdk.Data;
 using VelbeTec.Sdk.Hosting.Uplink;
 using VelbeTec.Sdk.Matchmaking;
-using WirePlatformRoutes = VelbeTec.Sdk.Client.PlatformRoutes;
 
 namespace VelbeTec.Sdk;
 
@@ -44,7 +43,7 @@ public static partial class Platform
             CancellationToken ct = default, string? ownerPlayerId = null, string? actingPlayerJwt = null)
         {
             EnsureDataInitialized();
-            var route = WirePlatformRoutes.RecordsQuery(entitySlug);
+            var route = PlatformRoutes.RecordsQuery(entitySlug);
             await EnsureAclPrecheckAsync(entitySlug, AclOp.Read, route.Path, ct);
             // The owner filter is appended after the pre-check, so the path checked is the one
             // without the query.
@@ -61,7 +60,7 @@ public static partial class Platform
             CancellationToken ct = default, string? actingPlayerJwt = null)
         {
             EnsureDataInitialized();
-            var route = WirePlatformRoutes.RecordGet(entitySlug, recordId);
+            var route = PlatformRoutes.RecordGet(entitySlug, recordId);
             await EnsureAclPrecheckAsync(entitySlug, AclOp.Read, route.Path, ct);
             // Null here covers both a 404 and a response with no body.
             var wire = await DataInvokeElementAsync(route, null, ct, actingPlayerJwt);
@@ -74,7 +73,7 @@ public static partial class Platform
             ArgumentException.ThrowIfNullOrWhiteSpace(field);
             ArgumentException.ThrowIfNullOrWhiteSpace(value);
             EnsureDataInitialized();
-            var route = WirePlatformRoutes.RecordByNaturalKeyGet(entitySlug, field, value);
+            var route = PlatformRoutes.RecordByNaturalKeyGet(entitySlug, field, value);
             await EnsureAclPrecheckAsync(entitySlug, AclOp.Read, route.Path, ct);
             var wire = await DataInvokeElementAsync(route, null, ct, actingPlayerJwt);
             return wire is null ? null : MapWireRecord<T>(wire.Value, entitySlug);
@@ -99,7 +98,7 @@ public static partial class Platform
             // Only value is validated. An empty field name goes on to the server.
             ArgumentException.ThrowIfNullOrWhiteSpace(value);
             EnsureDataInitialized();
-            var route = WirePlatformRoutes.RecordsUpsert(entitySlug);
+            var route = PlatformRoutes.RecordsUpsert(entitySlug);
             await EnsureAclPrecheckAsync(entitySlug, AclOp.Write, route.Path, ct);
             // An unknown UpsertMode throws only here, after the ACL pre-check has already run.
             var body = new UpsertBody(field, value, WireMode(mode), payload);
@@ -114,7 +113,7 @@ public static partial class Platform
             ArgumentException.ThrowIfNullOrWhiteSpace(field);
             ArgumentException.ThrowIfNullOrWhiteSpace(value);
             EnsureDataInitialized();
-            var route = WirePlatformRoutes.RecordByNaturalKeyPatch(entitySlug, field, value);
+            var route = PlatformRoutes.RecordByNaturalKeyPatch(entitySlug, field, value);
             await EnsureAclPrecheckAsync(entitySlug, AclOp.Write, route.Path, ct);
             // An empty response body makes .Value throw InvalidOperationException instead of
             // returning null.
@@ -130,7 +129,7 @@ public static partial class Platform
             ArgumentException.ThrowIfNullOrWhiteSpace(field);
             ArgumentException.ThrowIfNullOrWhiteSpace(value);
             EnsureDataInitialized();
-            var route = WirePlatformRoutes.RecordByNaturalKeyDelete(entitySlug, field, value);
+            var route = PlatformRoutes.RecordByNaturalKeyDelete(entitySlug, field, value);
             await EnsureAclPrecheckAsync(entitySlug, AclOp.Write, route.Path, ct);
             // Deletes bypass DataInvoke, so a 404 here throws instead of reporting absence.
             using var req = BuildRequest(route, content: null, actingPlayerJwt);
@@ -161,7 +160,7 @@ public static partial class Platform
             string recordId, CancellationToken ct = default, string? actingPlayerJwt = null)
         {
             EnsureDataInitialized();
-            var route = WirePlatformRoutes.RecordGet(entitySlug, recordId);
+            var route = PlatformRoutes.RecordGet(entitySlug, recordId);
             await EnsureAclPrecheckAsync(entitySlug, AclOp.Read, route.Path, ct);
             // The outcome is the raw 404 body, null for any other result.
             var resolved = await DataInvokeElementReportingNotFoundAsync(route, null, ct, actingPlayerJwt);
@@ -172,7 +171,7 @@ public static partial class Platform
             string? actingPlayerJwt = null) where T : class
         {
             EnsureDataInitialized();
-            var route = WirePlatformRoutes.RecordsCreate(entitySlug);
+            var route = PlatformRoutes.RecordsCreate(entitySlug);
             await EnsureAclPrecheckAsync(entitySlug, AclOp.Write, route.Path, ct);
             return MapWireRecord<T>(
                 (await DataInvokeElementAsync(
@@ -184,7 +183,7 @@ public static partial class Platform
             CancellationToken ct = default, string? actingPlayerJwt = null) where T : class
         {
             EnsureDataInitialized();
-            var route = WirePlatformRoutes.RecordPatch(entitySlug, recordId);
+            var route = PlatformRoutes.RecordPatch(entitySlug, recordId);
             await EnsureAclPrecheckAsync(entitySlug, AclOp.Write, route.Path, ct);
             return MapWireRecord<T>(
                 (await DataInvokeElementAsync(
@@ -196,7 +195,7 @@ public static partial class Platform
             string? actingPlayerJwt = null)
         {
             EnsureDataInitialized();
-            var route = WirePlatformRoutes.RecordDelete(entitySlug, recordId);
+            var route = PlatformRoutes.RecordDelete(entitySlug, recordId);
             await EnsureAclPrecheckAsync(entitySlug, AclOp.Write, route.Path, ct);
             using var req = BuildRequest(route, null, actingPlayerJwt);
             using var resp = await _dataHttp!.SendAsync(req, ct);
@@ -211,7 +210,7 @@ public static partial class Platform
             string? actingPlayerJwt = null)
         {
             EnsureDataInitialized();
-            var route = WirePlatformRoutes.RecordsDeleteByFilter(entitySlug);
+            var route = PlatformRoutes.RecordsDeleteByFilter(entitySlug);
             await EnsureAclPrecheckAsync(entitySlug, AclOp.Write, route.Path, ct);
             // Strict filter grammar: an explicit {} is refused, sentinel true is required.
             using var req = BuildRequest(route, JsonContent.Create(
@@ -307,7 +306,7 @@ public static partial class Platform
         public static async Task<Record<T>?> Get<T>(string entitySlug, CancellationToken ct = default)
         {
             EnsureDataInitialized();
-            var route = WirePlatformRoutes.SingletonGet(entitySlug);
+            var route = PlatformRoutes.SingletonGet(entitySlug);
             await EnsureAclPrecheckAsync(entitySlug, AclOp.Read, route.Path, ct);
             // Singleton reads pass no acting player, so they run under the function's own bearer.
             var wire = await DataInvokeElementAsync(route, null, ct);
@@ -327,7 +326,7 @@ public static partial class Platform
             where T : class
         {
             EnsureDataInitialized();
-            var route = WirePlatformRoutes.SingletonPatch(entitySlug);
+            var route = PlatformRoutes.SingletonPatch(entitySlug);
             await EnsureAclPrecheckAsync(entitySlug, AclOp.Write, route.Path, ct);
             return MapWireRecord<T>(
                 (await DataInvokeElementAsync(
@@ -341,7 +340,7 @@ public static partial class Platform
             // back to T.
             var entitySlug = EntityNaming.Resolve<T>();
             EnsureDataInitialized();
-            var route = WirePlatformRoutes.SingletonPatch(entitySlug);
+            var route = PlatformRoutes.SingletonPatch(entitySlug);
             await EnsureAclPrecheckAsync(entitySlug, AclOp.Write, route.Path, ct);
             return MapWireRecord<T>(
                 (await DataInvokeElementAsync(
@@ -358,7 +357,7 @@ public static partial class Platform
         {
             EnsureDataInitialized();
             // No ACL pre-check. Because this is a GET, a 404 yields null instead of throwing.
-            return DataInvokeAsync<PlayerProfile>(WirePlatformRoutes.PlayerGet(playerId), null, ct);
+            return DataInvokeAsync<PlayerProfile>(PlatformRoutes.PlayerGet(playerId), null, ct);
         }
     }
 
@@ -401,7 +400,7 @@ public static partial class Platform
             // The request carries the attempt's search age; the body may still answer
             // searching/retry_after_ms, which FindMatch surfaces rather than treating as an error.
             var wire = await DataInvokeAsync<FindMatchResponseWire>(
-                WirePlatformRoutes.MatchmakingFind(functionSlug),
+                PlatformRoutes.MatchmakingFind(functionSlug),
                 JsonContent.Create(
                     new FindMatchRequestWire(
                         playerId,
@@ -512,7 +511,7 @@ public static partial class Platform
         {
             EnsureDataInitialized();
             // A null body, from a 404 or an empty response, becomes an empty list.
-            return await DataInvokeAsync<RoomListItem[]>(WirePlatformRoutes.RoomsList(functionSlug), null, ct) ?? [];
+            return await DataInvokeAsync<RoomListItem[]>(PlatformRoutes.RoomsList(functionSlug), null, ct) ?? [];
         }
 
         /// <summary>
@@ -542,7 +541,7 @@ public static partial class Platform
             EnsureDataInitialized();
             // Room upserts send no acting player and skip the ACL pre-check.
             using var req = BuildRequest(
-                WirePlatformRoutes.RoomsUpsert(functionSlug),
+                PlatformRoutes.RoomsUpsert(functionSlug),
                 JsonContent.Create(
                     new UpsertRoomRequestWire(
                         roomName,
@@ -580,7 +579,7 @@ public static partial class Platform
         public static async Task CloseRoom(string functionSlug, string roomName, CancellationToken ct = default)
         {
             EnsureDataInitialized();
-            using var req = BuildRequest(WirePlatformRoutes.RoomClose(functionSlug, roomName), null);
+            using var req = BuildRequest(PlatformRoutes.RoomClose(functionSlug, roomName), null);
             using var resp = await _dataHttp!.SendAsync(req, ct);
             await ThrowIfNotSuccess(resp, req.RequestUri!.ToString(), ct);
         }
@@ -605,7 +604,7 @@ public static partial class Platform
                 foreach (var (key, value) in attributes)
                     parts.Add(
                         "attributes." + Uri.EscapeDataString(key) + "=" + Uri.EscapeDataString(value));
-            var route = WirePlatformRoutes.RoomsBrowse(functionSlug)
+            var route = PlatformRoutes.RoomsBrowse(functionSlug)
                 .WithQuery(string.Join('&', parts));
             var wire = await DataInvokeAsync<RoomBrowsePageWire>(route, null, ct);
             // A null body gives an empty page with no cursor and HasMore false.
@@ -621,7 +620,7 @@ public static partial class Platform
             string? playerId = null, CancellationToken ct = default)
         {
             EnsureDataInitialized();
-            var route = WirePlatformRoutes.RoomJoin(functionSlug, roomName);
+            var route = PlatformRoutes.RoomJoin(functionSlug, roomName);
             var wire = await DataInvokeAsync<FindMatchResponseWire>(
                 route,
                 JsonContent.Create(new JoinRoomRequestWire(playerId), options: DataJsonOptions),

@@ -1,12 +1,6 @@
 using System.Collections.Concurrent;
-using System.Net.Http.Json;
 using System.Reflection;
-using System.Runtime.CompilerServices;
-using VelbeTec.Sdk.Client;
-using VelbeTec.Sdk.Data;
-using VelbeTec.Sdk.Hosting.Uplink;
 using VelbeTec.Sdk.Rpc;
-using NestedContentTypeHeaderValue = System.Net.Http.Headers.MediaTypeHeaderValue;
 
 namespace VelbeTec.Sdk;
 

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using VelbeTec.Sdk.Data;
 using VelbeTec.Sdk.Hosting.Uplink;

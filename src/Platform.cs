@@ -1,14 +1,10 @@
-using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using VelbeTec.Sdk.Client;
-using VelbeTec.Sdk.Data;
 using VelbeTec.Sdk.Hosting.Uplink;
 using VelbeTec.Sdk.Matchmaking;
-using VelbeTec.Sdk.Rpc;
 using VelbeTec.Sdk.Wire;
 
 namespace VelbeTec.Sdk;

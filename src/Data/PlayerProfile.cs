@@ -1,7 +1,3 @@
-using System.Dynamic;
-using Microsoft.Extensions.Logging;
-using System.Text.Json;
-using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 
 namespace VelbeTec.Sdk.Data;

@@ -1,6 +1,5 @@
 #pragma warning disable CS1591
 
-using System.Diagnostics.CodeAnalysis;
 using System.Linq.Expressions;
 using System.Net.Http.Json;
 using System.Text.Json;

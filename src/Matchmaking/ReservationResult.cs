@@ -45,6 +45,6 @@ public sealed record ReservationResult(
         }
 
         long now = simulatedNowMonotonicTicksForTesting ?? Environment.TickCount64;
-        return (now - ReceivedAtMonotonicTicks) >= (long)relativeSeconds * 1000L;
+        return (now - ReceivedAtMonotonicTicks) >= relativeSeconds * 1000L;
     }
 }

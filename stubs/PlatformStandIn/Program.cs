@@ -2,7 +2,6 @@
 // everything in memory and does the work each route names: records, tables ACL, players, secrets,
 // matchmaking, scores, logs, publishes, function calls, and the runtime-data uplink (a WebSocket).
 // Its settings are in platform.json beside it. It is not the platform, and holds no part of it.
-using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Text;
-using VelbeTec.Sdk;
 using VelbeTec.Sdk.Client;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using VelbeTec.Sdk.Hosting.Uplink;
 using VelbeTec.Sdk.Wire;
 
