@@ -12,7 +12,7 @@ namespace VelbeTec.Sdk;
 
 public static partial class Platform
 {
-    /// <summary>Declarative data access (ADR-027 Phase 5): typed record tables through the function caller's deployment base address and bearer — no connection strings.</summary>
+    /// <summary>Declarative data access (ADR-027): typed record tables through the function caller's deployment base address and bearer — no connection strings.</summary>
     public static class Records
     {
         /// <summary>
@@ -255,7 +255,7 @@ public static partial class Platform
         public ITable<T> Table<T>() where T : class =>
             ResolveTable<T>(EntityNaming.Resolve<T>(), _playerJwt);
 
-        /// <summary>String-slug overload (ADR-216 Round 3).</summary>
+        /// <summary>String-slug overload (ADR-216).</summary>
         public ITable<T> Table<T>(string entitySlug) where T : class
         {
             ArgumentException.ThrowIfNullOrWhiteSpace(entitySlug);
@@ -361,7 +361,7 @@ public static partial class Platform
         }
     }
 
-    #region S4269 thunk
+    #region Matchmaking
 
     /// <description>
     /// Queue matchmaking wrappers (ADR-071, ADR-210): find a match, join a game, and list, upsert, close, browse and join function-managed rooms.
@@ -503,7 +503,7 @@ public static partial class Platform
         }
 
         /// <summary>
-        ///     List the open matchable rooms a game function keeps (ADR-178 phase 6). Not phased — returns
+        ///     List the open matchable rooms a game function keeps (ADR-178). Not phased — returns
         ///     the body directly; an empty list when the body is empty.
         /// </summary>
         public static async Task<IReadOnlyList<RoomListItem>> ListRooms(string functionSlug,
@@ -612,7 +612,7 @@ public static partial class Platform
         }
 
         /// <summary>
-        ///     Enter a named room directly, by room name (rooms ADR-162 Round 2): the lobby-code Join.
+        ///     Enter a named room directly, by room name (rooms ADR-162): the lobby-code Join.
         ///     Returns the reservation with the room's connect block; a full, closed or missing room is
         ///     refused with a typed error (room_full / room_closed / room_not_found).
         /// </summary>
@@ -1007,7 +1007,7 @@ public static partial class Platform
 
     #endregion
 
-    #region --- Runtime data uplink writes (ADR-210) ---
+    #region Runtime data uplink writes (ADR-210)
 
     /// <summary>Register a handler invoked once per runtime-data write outcome this instance issued on its uplink. Install in the PlatformApp configure callback before dispatch begins.</summary>
     public static void OnRuntimeDataWriteResult(Action<RuntimeDataWriteResult> handler)

@@ -171,7 +171,7 @@ public static partial class Platform
         public static void Subscribe(string clientKey, string entity, string keyPath)
             => Subscribe(clientKey, entity, keyPath, false);
 
-        // Opt-in (Lobbies Round 4): the caller's code handles platform-applied delete-where conditional deletes
+        // Opt-in: the caller's code handles platform-applied delete-where conditional deletes
         // and their covered-row removals.
         public static void Subscribe(string clientKey, string entity, string keyPath, bool handlesDeleteWhere)
         {
@@ -305,7 +305,7 @@ public static partial class Platform
     /// </summary>
     private static readonly Action<UplinkDataUpdate> _dataUpdateFanOut = FanOutRuntimeDataUpdate;
 
-    // ADR-213 phase 4 — the config-update subscribers and the registered uplink-side room creators
+    // ADR-213 — the config-update subscribers and the registered uplink-side room creators
     // the platform's pushed create_room / launch_and_reserve frames dispatch to.
     private static readonly List<Action<RoomConfigAck>> _roomConfigHandlers = [];
     private static readonly Lock _roomConfigGate = new();
@@ -314,7 +314,7 @@ public static partial class Platform
     private static readonly List<IRoomOperator> _roomOperators = [];
     private static readonly List<IDisposable> _roomHosts = [];
 
-    // PA90 — cloud (process-management) capabilities a host declares; the uplink handshake reports them.
+    // Cloud (process-management) capabilities a host declares; the uplink handshake reports them.
     private static readonly List<string> _extraUplinkCapabilities = [];
     /// <summary>
     /// A process-wide cache, invalidated by ACL refusals and reset by Reset.

@@ -24,7 +24,7 @@ public static partial class Platform
         /// </summary>
         private static bool _processEnvFallback;
 
-        /// <summary>The secret's value, or <c>null</c> if it is not declared on this deployment/env. Secret values are NEVER logged (FM-22).</summary>
+        /// <summary>The secret's value, or <c>null</c> if it is not declared on this deployment/env. Secret values are NEVER logged.</summary>
         public static async Task<string?> Get(string name, CancellationToken ct = default)
         {
             ArgumentException.ThrowIfNullOrWhiteSpace(name);

@@ -125,7 +125,7 @@ public static partial class Platform
     /// <summary>Stamp the in-process caller context for the current invocation.</summary>
     internal static void SetInvocationCaller(CallerContext? caller) => _invocationCaller.Value = caller;
 
-    #region S4269 thunk
+    #region Room operators and hosts
     /// <summary>ADR-201 — register a room operator that the uplink routes room commands to.</summary>
     internal static void RegisterRoomOperator(IRoomOperator roomOperator)
     {
@@ -179,7 +179,7 @@ public static partial class Platform
 
     #endregion
 
-    #region S4269 thunk
+    #region Room creators, capabilities and operator commands
 
     /// <summary>ADR-204 — register a room creator so the uplink can create rooms on a platform <c>CreateRoomOn</c> / <c>LaunchAndReserve</c> push.</summary>
     internal static void RegisterRoomCreator(IRoomCreator creator)
@@ -199,7 +199,7 @@ public static partial class Platform
     }
 
     /// <summary>
-    ///     PA90 — declare a cloud (process-management) capability this host reports on the uplink
+    ///     Declare a cloud (process-management) capability this host reports on the uplink
     ///     handshake (e.g. <see cref="CloudCapability.LaunchProcess" /> for a component that runs a game
     ///     server). Idempotent.
     /// </summary>
@@ -232,7 +232,7 @@ public static partial class Platform
         }
     }
 
-    /// <summary>True iff a registered creator can launch a server process (PA90) — the uplink declares <see cref="CloudCapability.LaunchProcess" /> only then.</summary>
+    /// <summary>True iff a registered creator can launch a server process — the uplink declares <see cref="CloudCapability.LaunchProcess" /> only then.</summary>
     internal static bool HasProcessLauncher
     {
         get
@@ -287,7 +287,7 @@ public static partial class Platform
 
     #endregion
 
-    #region S4269 thunk
+    #region Pushed room creates
     /// <summary>
     ///     ADR-204 — dispatch a platform-pushed create to the registered room creators. Returns
     ///     <see cref="RoomCreateOutcome.Refused" /> with <c>instance_draining</c> when no creator is registered,
@@ -340,11 +340,11 @@ public static partial class Platform
 
     #endregion
 
-    #region Room config update (ADR-213 phase 4)
+    #region Room config update (ADR-213)
 
     /// <summary>
     ///     Subscribe to room configuration updates pushed by the platform over the runtime uplink
-    ///     (ADR-213 phase 4).
+    ///     (ADR-213).
     /// </summary>
     internal static void OnRoomConfigUpdate(Action<RoomConfigAck> handler)
     {
@@ -544,7 +544,7 @@ public static partial class Platform
     internal static bool SendRoomPresence(string routeKey, UplinkRoomPresence frame)
         => _uplink?.TrySendRoomPresence(routeKey, frame) ?? false;
 
-    /// <summary>True once an inbound uplink push has been decoded — the platform service's admission proof (ADR-213 phase 3).</summary>
+    /// <summary>True once an inbound uplink push has been decoded — the platform service's admission proof (ADR-213).</summary>
     internal static bool IsAdmissionPush => _uplink?.IsAdmissionPush ?? false;
 
     /// <summary>ADR-213 — deliver a signed reservation for platform receipt verification over the uplink; null means not deliverable.</summary>
@@ -644,7 +644,7 @@ public static partial class Platform
         return _client!.GetLeaderboardAsync(top, forPlayer, ct);
     }
 
-    #region S4269 thunk
+    #region Logs
     /// <summary>Emit a deployment log.</summary>
     public static Task Log(string message, LogLevel level = LogLevel.Information, object? data = null,
         CancellationToken ct = default)
@@ -747,7 +747,7 @@ public static partial class Platform
         return PublishInternalAsync(group, type, payload, ct);
     }
 
-    #region S4269 thunk
+    #region Typed publish
     /// <summary>
     ///     Publish a typed event to a group. The published event <c>type</c> is the namespace-qualified CLR
     ///     type name (<see cref="Type.FullName" />), so two same-named events from different namespaces stay
@@ -762,7 +762,7 @@ public static partial class Platform
 
     #endregion
 
-    #region S4269 thunk
+    #region HTTP publish and the initialization check
     private static async Task PublishInternalAsync(string group, string eventType, object payload, CancellationToken ct)
     {
         try

@@ -11,7 +11,7 @@ internal interface IRoomCreator
         CancellationToken ct);
 }
 
-/// <summary>A room creator that can launch a game-server process (PA90).</summary>
+/// <summary>A room creator that can launch a game-server process.</summary>
 internal interface IProcessLaunchingRoomCreator : IRoomCreator;
 
 /// <summary>Carries out the platform's room commands (ADR-201).</summary>
