@@ -262,23 +262,23 @@ public static partial class Platform
             return ResolveTable<T>(entitySlug, _playerJwt);
         }
 
-        /// <description>
+        /// <summary>
         /// As Records.Create, but under the acting player's credential.
-        /// </description>
+        /// </summary>
         public Task<Record<T>> Create<T>(string entitySlug, T payload,
             CancellationToken ct = default) where T : class =>
             Records.Create(entitySlug, payload, ct, _playerJwt);
 
-        /// <description>
+        /// <summary>
         /// As Records.Patch, but under the acting player's credential.
-        /// </description>
+        /// </summary>
         public Task<Record<T>> Patch<T>(string entitySlug, string recordId, T patch,
             CancellationToken ct = default) where T : class =>
             Records.Patch(entitySlug, recordId, patch, ct, _playerJwt);
 
-        /// <description>
+        /// <summary>
         /// As Records.Delete, but under the acting player's credential.
-        /// </description>
+        /// </summary>
         public Task Delete(string entitySlug, string recordId, CancellationToken ct = default) =>
             Records.Delete(entitySlug, recordId, ct, _playerJwt);
 
@@ -296,13 +296,13 @@ public static partial class Platform
         public static NestedRecord Nested(string entitySlug) =>
             new(entitySlug, null);
 
-        /// <description>Nested singleton counterpart keyed by the type's slug.</description>
+        /// <summary>Nested singleton counterpart keyed by the type's slug.</summary>
         public static NestedRecord Nested<T>() =>
             Nested(EntityNaming.Resolve<T>());
 
-        /// <description>
+        /// <summary>
         /// Read the singleton record (GET /v1/data/records/{entity}/singleton). Null when the table has no record.
-        /// </description>
+        /// </summary>
         public static async Task<Record<T>?> Get<T>(string entitySlug, CancellationToken ct = default)
         {
             EnsureDataInitialized();
@@ -313,15 +313,15 @@ public static partial class Platform
             return wire is null ? null : MapWireRecord<T>(wire.Value, entitySlug);
         }
 
-        /// <description>
+        /// <summary>
         /// As Get, with the entity slug derived from the type.
-        /// </description>
+        /// </summary>
         public static Task<Record<T>?> Get<T>(CancellationToken ct = default) =>
             Get<T>(EntityNaming.Resolve<T>(), ct);
 
-        /// <description>
+        /// <summary>
         /// Merge-patch the singleton record (PATCH /v1/data/records/{entity}/singleton); unspecified keys stay unchanged.
-        /// </description>
+        /// </summary>
         public static async Task<Record<T>> Patch<T>(string entitySlug, T patch, CancellationToken ct = default)
             where T : class
         {
@@ -363,9 +363,9 @@ public static partial class Platform
 
     #region Matchmaking
 
-    /// <description>
+    /// <summary>
     /// Queue matchmaking wrappers (ADR-071, ADR-210): find a match, join a game, and list, upsert, close, browse and join function-managed rooms.
-    /// </description>
+    /// </summary>
     public static class Matchmaking
     {
         /// <summary>
@@ -379,13 +379,13 @@ public static partial class Platform
         // deadline plus margin).
         internal const int JoinGameWaitMs = 20000;
 
-        /// <description>The client-side response deadline for one FindMatch request: a positive wait_ms is bounded by the wait plus LongPollNetworkMarginMs; zero means no long wait.</description>
+        /// <summary>The client-side response deadline for one FindMatch request: a positive wait_ms is bounded by the wait plus LongPollNetworkMarginMs; zero means no long wait.</summary>
         internal static TimeSpan? LongPollDeadline(int waitMs) =>
             waitMs > 0 ? TimeSpan.FromMilliseconds(waitMs + LongPollNetworkMarginMs) : null;
 
-        /// <description>
+        /// <summary>
         /// Join a matchmaker queue through the function. waitMs defaults to 0 for an immediate answer; a positive waitMs asks the queue service to block up to that bound before answering. Returns the status, the reservation when matched, and the retry-after hint.
-        /// </description>
+        /// </summary>
         public static async Task<MatchResult> FindMatch(
             string functionSlug,
             string? playerId = null,
@@ -430,12 +430,12 @@ public static partial class Platform
             return new MatchResult(matchStatus, reservation, wire?.RetryAfterMs);
         }
 
-        /// <description>
+        /// <summary>
         ///     Join a function-managed queue as a loop of long waits (ADR-210): each pass is one
         ///     <c>find_match</c> with a positive wait. Matched runs <c>tryEnter</c> (when given); a
         ///     <c>room_closed</c> refusal from it re-enters the search, at most 3 times. Bot and NotFound end
         ///     the join; searching backs off by the retry-after hint and waits again.
-        /// </description>
+        /// </summary>
         public static async Task<JoinGameResult> JoinGameAsync(
             string functionSlug,
             string? playerId = null,
@@ -519,7 +519,7 @@ public static partial class Platform
         ///     rosterCount and peer carry the host process's identity (ADR-197). createdAt is listing age;
         ///     omitted, the platform stamps its own observation instant.
         /// </summary>
-        /// <description>ADR-134, ADR-197.</description>
+        /// <remarks>ADR-134, ADR-197.</remarks>
         public static async Task<UpsertRoomResponse> UpsertRoom(
             string
                 functionSlug, // e.g. "lobbies" or "lobbies-webserve" — owns the platform-managed rooms
@@ -575,7 +575,7 @@ public static partial class Platform
             }
         }
 
-        /// <description>Close a platform-managed room. Not phased — returns when the platform has answered.</description>
+        /// <summary>Close a platform-managed room. Not phased — returns when the platform has answered.</summary>
         public static async Task CloseRoom(string functionSlug, string roomName, CancellationToken ct = default)
         {
             EnsureDataInitialized();
@@ -584,9 +584,9 @@ public static partial class Platform
             await ThrowIfNotSuccess(resp, req.RequestUri!.ToString(), ct);
         }
 
-        /// <description>
+        /// <summary>
         /// Seekable room directory (ADR-047) through the function — filter by placement state, region and top-level attributes. limit defaults to 50; cursor is the previous page's next cursor.
-        /// </description>
+        /// </summary>
         public static async Task<RoomBrowsePage> Browse(string functionSlug, RoomBrowseFilter? filter = null,
             string? cursor = null, int limit = 50, CancellationToken ct = default)
         {

@@ -522,7 +522,7 @@ public static partial class Platform
         Secrets.Reset();
     }
 
-    /// <summary>The process's single data-plane uplink (ADR-210), set by <see cref="PlatformHost" /> for an uplink-capable instance; cleared on Reset.</summary>
+    /// <summary>The process's single data-plane uplink (ADR-210), set by <see cref="Hosting.PlatformHost" /> for an uplink-capable instance; cleared on Reset.</summary>
     internal static void SetUplink(ISdkUplink uplink)
     {
         // Runtime data handlers are wired onto the uplink here. OnRuntimeDataUpdate and

@@ -9,7 +9,7 @@ namespace VelbeTec.Sdk.Data;
 /// Turns a typed <c>Expression&lt;Func&lt;TEntity, bool&gt;&gt;</c>
 /// predicate into the flat filter term array the Rust records endpoint
 /// evaluates server-side. Terms are AND-combined downstream, so only a
-/// conjunction (<c>&&</c>) of comparisons is translatable — a
+/// conjunction (<c>&amp;&amp;</c>) of comparisons is translatable — a
 /// disjunction is rejected with a message that explains the semantics
 /// instead of silently widening the match.
 /// </summary>

@@ -42,7 +42,7 @@ public sealed record RoomBrowseItem(
     [property: JsonPropertyName("connect")] RoomConnect? Connect
 );
 
-/// <summary>Query for <see cref="RoomsRealm.BrowseAsync"/>. <c>null</c> fields are omitted.</summary>
+/// <summary>Query for <see cref="Platform.Matchmaking.Browse"/>. <c>null</c> fields are omitted.</summary>
 public sealed record RoomBrowseFilter(
     string? PlacementState = null,
     string? Region = null,
